@@ -185,16 +185,14 @@ internal static class Program
             if (!newArgs.Any(a => a.StartsWith("--tempMode=", StringComparison.OrdinalIgnoreCase)))
                 newArgs.Add("--tempMode=1");
 
-            // ArgumentList with UseShellExecute off quotes each argument separately, so paths with
-            // spaces reach the copy intact.
+            // Arguments with each argument in double quotes, so paths with spaces reach the copy
+            // intact; ArgumentList is not in .NET Framework, and Mono's Process.Start ignores it.
             ProcessStartInfo startInfo = new ProcessStartInfo
             {
                 FileName = tempExe,
+                Arguments = string.Join(" ", newArgs.Select(a => "\"" + a + "\"")),
                 UseShellExecute = false
             };
-
-            foreach (var arg in newArgs)
-                startInfo.ArgumentList.Add(arg);
 
             // The copy is not awaited; Main returns and this process exits right after.
             Process.Start(startInfo);
