@@ -42,17 +42,9 @@ public sealed class Computer
     /// <summary>Lists the hardware of the enabled kinds from the sensor file.</summary>
     public void Open()
     {
-        var list = new List<IHardware>();
-        if (SensorFile.Read() is JsonElement root)
-        {
-            int i = 0;
-            foreach (var element in root.EnumerateArray())
-            {
-                var hw = SensorFile.Create(element, [i++]);
-                if (hw != null && IsEnabled(hw.HardwareType)) list.Add(hw);
-            }
-        }
-        Hardware = list;
+        Hardware = SensorFile.Read() is JsonElement root
+            ? SensorFile.CreateAll(root, []).Where(hw => IsEnabled(hw.HardwareType)).ToList<IHardware>()
+            : new List<IHardware>();
     }
 
     public void Accept(IVisitor visitor) => visitor.VisitComputer(this);
@@ -111,18 +103,19 @@ internal static class SensorFile
         return element;
     }
 
-    /// <summary>Hardware of a kind the stand-in does not know is left out.</summary>
-    public static Hardware? Create(JsonElement element, int[] path)
+    /// <summary>Creates the hardware that an array lists; a kind the stand-in does not know is left out.</summary>
+    public static List<Hardware> CreateAll(JsonElement array, int[] parentPath)
     {
-        if (!Enum.TryParse(element.GetProperty("type").GetString(), out HardwareType type)) return null;
-        var subs = new List<IHardware>();
-        if (element.TryGetProperty("subHardware", out var subElements))
+        var list = new List<Hardware>();
+        int i = 0;
+        foreach (var element in array.EnumerateArray())
         {
-            int i = 0;
-            foreach (var sub in subElements.EnumerateArray())
-                if (Create(sub, [.. path, i++]) is Hardware hw) subs.Add(hw);
+            int[] path = [.. parentPath, i++];
+            if (!Enum.TryParse(element.GetProperty("type").GetString(), out HardwareType type)) continue;
+            IHardware[] subs = element.TryGetProperty("subHardware", out var subElements) ? [.. CreateAll(subElements, path)] : [];
+            list.Add(new Hardware(element.GetProperty("name").GetString() ?? "", type, path, subs, ReadSensors(element)));
         }
-        return new Hardware(element.GetProperty("name").GetString() ?? "", type, path, subs.ToArray(), ReadSensors(element));
+        return list;
     }
 
     public static ISensor[] ReadSensors(JsonElement element)
