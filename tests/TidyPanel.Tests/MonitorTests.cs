@@ -109,7 +109,6 @@ public class MonitorTests
     public void DumpsTheIntelLoadSensorsAtMostEveryTenSeconds()
     {
         using var run = new MonitorRun(Sample);
-        run.WaitFor("cpu_temp.json", o => o["gpu_list"] != null);
         run.Publish(new() { ["gpu_preferred"] = "next cycle" });
 
         string dump = File.ReadAllText(Path.Combine(run.Data, "gpu_debug.txt"));
