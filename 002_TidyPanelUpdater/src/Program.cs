@@ -178,12 +178,12 @@ internal static class Program
             if (!File.Exists(tempExe))
                 throw new FileNotFoundException("Temp updater EXE was not created.", tempExe);
 
-            // An existing --tempMode= argument is passed on unchanged, whatever its value.
+            // An existing --tempMode= argument is replaced, since its value left temp mode off.
             var newArgs = new List<string>(originalArgs);
+            newArgs.RemoveAll(a => a.StartsWith("--tempMode=", StringComparison.OrdinalIgnoreCase));
 
             // Important: prevent infinite relaunch loop
-            if (!newArgs.Any(a => a.StartsWith("--tempMode=", StringComparison.OrdinalIgnoreCase)))
-                newArgs.Add("--tempMode=1");
+            newArgs.Add("--tempMode=1");
 
             // Arguments with each argument in double quotes, so paths with spaces reach the copy
             // intact; ArgumentList is not in .NET Framework, and Mono's Process.Start ignores it.

@@ -25,7 +25,7 @@ public class UpdaterTests
         string launchInfo = Path.Combine(run.Home, "launch info.json");
         File.WriteAllText(launchInfo, new JsonObject { ["installDir"] = run.InstallDir, ["setupUrl"] = run.SetupUrl, ["version"] = "2.0.1", ["title"] = "T" }.ToJsonString());
 
-        Assert.True(run.Start($"--launchInfoFile={launchInfo}").WaitForExit(20000));
+        Assert.True(run.Start($"--launchInfoFile={launchInfo}", "--tempMode=0").WaitForExit(20000));
         Assert.Single(Directory.GetDirectories(Path.Combine(run.Temp, "TidyPanelUpdater"), "SelfCopy_*"));
         Assert.Contains($"/DIR={run.InstallDir}", run.WaitForSetup());
     }
