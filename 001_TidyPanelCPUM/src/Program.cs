@@ -658,7 +658,7 @@ namespace TidyPanelCPUM
                 // A name cached with a null LUID returns false here before the null reaches
                 // ContainsKey, because luidOut is null; a cached failure is never retried while
                 // the process runs.
-                if (_luidByGpuName.TryGetValue(gpuName, out var cached)) { luidOut = cached; return _countersByLuid.ContainsKey(luidOut) && _countersByLuid[luidOut].Count > 0; }
+                if (_luidByGpuName.TryGetValue(gpuName, out var cached)) { luidOut = cached; return luidOut != null && _countersByLuid.ContainsKey(luidOut) && _countersByLuid[luidOut].Count > 0; }
 
                 string luid = null;
                 // Try mapping via GPU Adapter Memory instances

@@ -79,6 +79,8 @@ public class MonitorTests
 
         run.WriteSensors(Sensors(GeForce(60, 75, null), Radeon(50, 80, null), Intel(null, null, null)));
         Assert.Equal("Stand-in Radeon 80 0", Gpu("Auto", "Matrox"));
+        // The later cycles, which find the card's failed counter lookup cached, keep it too.
+        Assert.Equal("Stand-in Radeon 80 0", Gpu("Auto", "radeon"));
 
         run.WriteSensors(Sensors(GeForce(null, null, null), Radeon(null, null, null), Intel(null, null, null)));
         Assert.Equal("Stand-in GeForce 0 0", Gpu("Auto", ""));
