@@ -319,9 +319,10 @@ namespace TidyPanelCPUM
             if (string.IsNullOrEmpty(luid)) return false;
             lock (_gpuPerfLock)
             {
-                // A cached empty list does not count as ready, so a LUID whose engines were not
-                // yet listed is scanned again on the next call.
-                if (_countersByLuid.TryGetValue(luid, out var existing) && existing.Count > 0) return true;
+                // The engine instances are listed again on every call, since each process that
+                // uses the GPU has its own; counters already built are kept, and those of gone
+                // instances are released.
+                _countersByLuid.TryGetValue(luid, out var existing);
                 var created = new List<PerformanceCounter>();
                 try
                 {
@@ -337,17 +338,19 @@ namespace TidyPanelCPUM
                                 // decode is still counted and falls into the "Other" group.
                                 if (inst.IndexOf("3D", StringComparison.OrdinalIgnoreCase) >= 0 || inst.IndexOf("Video", StringComparison.OrdinalIgnoreCase) >= 0 || inst.IndexOf("Compute", StringComparison.OrdinalIgnoreCase) >= 0 || inst.IndexOf("Copy", StringComparison.OrdinalIgnoreCase) >= 0)
                                 {
-                                    try { created.Add(new PerformanceCounter("GPU Engine", "Utilization Percentage", inst, readOnly: true)); } catch { }
+                                    try { created.Add(existing?.FirstOrDefault(c => c.InstanceName == inst) ?? new PerformanceCounter("GPU Engine", "Utilization Percentage", inst, readOnly: true)); } catch { }
                                 }
                             }
                         }
                     }
                 }
                 catch { }
+                foreach (var c in existing ?? new List<PerformanceCounter>()) if (!created.Contains(c)) c.Dispose();
                 _countersByLuid[luid] = created;
                 // A LUID with no counters is marked primed so the priming branch never runs for
-                // it; callers stop earlier on the empty list anyway.
-                _primedByLuid[luid] = created.Count == 0;
+                // it; callers stop earlier on the empty list anyway. A refreshed list keeps its
+                // primed state, and its new counters give their first real value on the next read.
+                if (existing == null || existing.Count == 0) _primedByLuid[luid] = created.Count == 0;
                 return created.Count > 0;
             }
         }
@@ -392,9 +395,9 @@ namespace TidyPanelCPUM
                     return false;
                 }
 
-                // Load is averaged within each engine type and the highest average wins, so many
-                // idle copy engines cannot drag down a busy 3D engine. Example: 3D engines at 80
-                // and 40 average 60, copy engines at 0 and 10 average 5, so the result is 60.
+                // Each process has its own instance per engine, so load is summed within each
+                // engine type and the busiest type wins. Example: two processes on the 3D engine
+                // at 50 and 10 sum to 60, copy engines at 0 and 10 sum to 10, so the result is 60.
                 var engineType = new Dictionary<string, (float sum, int n)>(StringComparer.OrdinalIgnoreCase);
                 foreach (var c in counters)
                 {
@@ -408,8 +411,7 @@ namespace TidyPanelCPUM
                 float max = 0f;
                 foreach (var kv in engineType)
                 {
-                    float avg = kv.Value.sum / Math.Max(1, kv.Value.n);
-                    if (avg > max) max = avg;
+                    if (kv.Value.sum > max) max = kv.Value.sum;
                 }
                 // The result is clamped to 0..100 because the summed utilization counters can
                 // report a little over 100.
