@@ -87,7 +87,8 @@ namespace TidyPanelCPUM
                 {
                     // Mode settings are read back from the same file on every loop, so an edit by
                     // another process takes effect on the next two-second cycle. Any missing or
-                    // non-string value goes back to its default.
+                    // non-string value goes back to its default; a file that can't be read or
+                    // parsed keeps the last modes, so they are not written back over it.
                     if (File.Exists(path))
                     {
                         try
@@ -100,12 +101,7 @@ namespace TidyPanelCPUM
                             JToken? gp = o0["gpu_preferred"];
                             selectedGpuPreferred = gp != null && gp.Type == JTokenType.String ? (string)gp : "";
                         }
-                        catch
-                        {
-                            selectedCpuTempMode = "Default";
-                            selectedGpuMode = "Auto";
-                            selectedGpuPreferred = "";
-                        }
+                        catch { }
                     }
 
                     // Any failure in the hardware update is ignored so that one bad sensor does
