@@ -394,20 +394,20 @@ namespace TidyPanelCPUM
                 // Each process has its own instance per engine, so load is summed within each
                 // engine type and the busiest type wins. Example: two processes on the 3D engine
                 // at 50 and 10 sum to 60, copy engines at 0 and 10 sum to 10, so the result is 60.
-                var engineType = new Dictionary<string, (float sum, int n)>(StringComparer.OrdinalIgnoreCase);
+                var engineType = new Dictionary<string, float>(StringComparer.OrdinalIgnoreCase);
                 foreach (var c in counters)
                 {
                     float v = 0f;
                     try { v = c.NextValue(); } catch { }
                     string et = EngineTypeFromInstance(c.InstanceName);
-                    if (!engineType.TryGetValue(et, out var cur)) engineType[et] = (v, 1);
-                    else engineType[et] = (cur.sum + v, cur.n + 1);
+                    if (!engineType.TryGetValue(et, out var cur)) engineType[et] = v;
+                    else engineType[et] = cur + v;
                 }
                 if (engineType.Count == 0) return false;
                 float max = 0f;
                 foreach (var kv in engineType)
                 {
-                    if (kv.Value.sum > max) max = kv.Value.sum;
+                    if (kv.Value > max) max = kv.Value;
                 }
                 // The result is clamped to 0..100 because the summed utilization counters can
                 // report a little over 100.
