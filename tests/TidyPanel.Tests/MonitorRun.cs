@@ -42,7 +42,7 @@ internal sealed class MonitorRun : IDisposable
         Directory.CreateDirectory(Path.Combine(Home, "data"));
         File.WriteAllText(Sensors, sensors);
         var psi = new ProcessStartInfo("dotnet") { UseShellExecute = false, RedirectStandardOutput = true };
-        psi.ArgumentList.Add(Path.Combine(Paths.Output("001_TidyPanelCPUM", "net10.0"), "TidyPanelCPUM.dll"));
+        psi.ArgumentList.Add(Path.Combine(Paths.Output("TidyPanelCPUM", "net10.0"), "TidyPanelCPUM.dll"));
         psi.Environment["XDG_DATA_HOME"] = Path.Combine(Home, "data");
         psi.Environment["LHM_SENSORS"] = Sensors;
         psi.Environment["SCHTASKS_DIR"] = Tasks;

@@ -101,7 +101,7 @@ internal sealed class UpdaterRun : IDisposable
     public Process Start(params string[] args)
     {
         var psi = new ProcessStartInfo("mono") { UseShellExecute = false };
-        psi.ArgumentList.Add(Path.Combine(Paths.Output("002_TidyPanelUpdater", "net48"), "TidyPanelUpdater.exe"));
+        psi.ArgumentList.Add(Path.Combine(Paths.Output("TidyPanelUpdater", "net48"), "TidyPanelUpdater.exe"));
         foreach (string arg in args) psi.ArgumentList.Add(arg);
         psi.Environment["TMPDIR"] = Temp;
         psi.Environment["XDG_DATA_HOME"] = Path.Combine(Home, "data");
