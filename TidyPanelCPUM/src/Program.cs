@@ -93,12 +93,12 @@ namespace TidyPanelCPUM
                     {
                         try
                         {
-                            JObject o0 = JObject.Parse(File.ReadAllText(path));
-                            JToken? tmp = o0["cpu_temp_mode"];
-                            selectedCpuTempMode = tmp != null && tmp.Type == JTokenType.String ? (string)tmp : "Default";
-                            JToken? gm = o0["gpu_mode"];
+                            JObject settings = JObject.Parse(File.ReadAllText(path));
+                            JToken? tm = settings["cpu_temp_mode"];
+                            selectedCpuTempMode = tm != null && tm.Type == JTokenType.String ? (string)tm : "Default";
+                            JToken? gm = settings["gpu_mode"];
                             selectedGpuMode = gm != null && gm.Type == JTokenType.String ? (string)gm : "Auto";
-                            JToken? gp = o0["gpu_preferred"];
+                            JToken? gp = settings["gpu_preferred"];
                             selectedGpuPreferred = gp != null && gp.Type == JTokenType.String ? (string)gp : "";
                         }
                         catch { }
@@ -296,8 +296,8 @@ namespace TidyPanelCPUM
                     catch { }
                     try
                     {
-                        using var pShw = new PerformanceCounter("GPU Adapter Memory", "Shared Limit", inst, readOnly: true);
-                        shared = pShw.NextValue();
+                        using var pShr = new PerformanceCounter("GPU Adapter Memory", "Shared Limit", inst, readOnly: true);
+                        shared = pShr.NextValue();
                     }
                     catch { }
                     // One LUID can show up in several instances, so the largest limit seen for
@@ -394,18 +394,18 @@ namespace TidyPanelCPUM
                 // Each process has its own instance per engine, so load is summed within each
                 // engine type and the busiest type wins. Example: two processes on the 3D engine
                 // at 50 and 10 sum to 60, copy engines at 0 and 10 sum to 10, so the result is 60.
-                var engineType = new Dictionary<string, float>(StringComparer.OrdinalIgnoreCase);
+                var perEngineType = new Dictionary<string, float>(StringComparer.OrdinalIgnoreCase);
                 foreach (var c in counters)
                 {
                     float v = 0f;
                     try { v = c.NextValue(); } catch { }
                     string et = EngineTypeFromInstance(c.InstanceName);
-                    if (!engineType.TryGetValue(et, out var cur)) engineType[et] = v;
-                    else engineType[et] = cur + v;
+                    if (!perEngineType.TryGetValue(et, out var cur)) perEngineType[et] = v;
+                    else perEngineType[et] = cur + v;
                 }
-                if (engineType.Count == 0) return false;
+                if (perEngineType.Count == 0) return false;
                 float max = 0f;
-                foreach (var kv in engineType)
+                foreach (var kv in perEngineType)
                 {
                     if (kv.Value > max) max = kv.Value;
                 }
