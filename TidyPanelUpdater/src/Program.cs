@@ -159,11 +159,11 @@ internal static class Program
             // Missing files are skipped silently; only the exe is checked afterwards.
             string[] filesToCopy = [
                 "TidyPanelUpdater.exe",
-        "TidyPanelUpdater.dll",
-        "TidyPanelUpdater.deps.json",
-        "TidyPanelUpdater.runtimeconfig.json",
-        "tidypanel.ico"
-    ];
+                "TidyPanelUpdater.dll",
+                "TidyPanelUpdater.deps.json",
+                "TidyPanelUpdater.runtimeconfig.json",
+                "tidypanel.ico"
+            ];
 
             foreach (string fileName in filesToCopy)
             {

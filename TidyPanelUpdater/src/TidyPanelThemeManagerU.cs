@@ -165,9 +165,9 @@ public static class TidyPanelThemeManagerU
 
             if (dark)
             {
-                // ToWin32 yields a COLORREF, 0x00BBGGRR: (32, 32, 32) gives 0x00202020 and white
+                // ToWin32 yields a COLORREF, 0x00BBGGRR: DarkSurfaceBack gives 0x00202020 and white
                 // gives 0x00FFFFFF.
-                int captionColor = ColorTranslator.ToWin32(Color.FromArgb(32, 32, 32));
+                int captionColor = ColorTranslator.ToWin32(DarkSurfaceBack);
                 int textColor = ColorTranslator.ToWin32(Color.White);
 
                 DwmSetWindowAttribute(form.Handle, DWMWA_CAPTION_COLOR, ref captionColor, Marshal.SizeOf<int>());
